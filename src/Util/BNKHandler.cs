@@ -320,12 +320,12 @@ namespace T7Jukebox.Util
                 BNK.Write(new byte[] { 0x44, 0x41, 0x54, 0x41 }, 0, 4); //DATA
                 int DATALength = soundbanks.Sum(N => N.Size) + totalPadding;
                 BNK.Write(BitConverter.GetBytes(DATALength), 0, 4);
+                long DATAStart = BNK.Position;
 
                 foreach (Soundbank S in soundbanks)
                 {
-                    // Here entries are aligned by absolute stream position. This matches the
-                    // relative offsets above when the DATA payload starts on a 16-byte boundary.
-                    long padding = BNK.Position % 16;
+                    // Entries are aligned relative to the DATA payload, as the table offsets above.
+                    long padding = (BNK.Position - DATAStart) % 16;
                     byte[] dataPadding = new byte[padding == 0 ? 0 : 16 - (int)padding];
                     BNK.Write(dataPadding, 0, dataPadding.Length);
                     BNK.Write(S.Data, 0, S.Data.Length);

@@ -6,7 +6,7 @@ namespace T7Jukebox.Util.Models
 {
     /// <summary>
     /// Step counter for UI binding. After four AddStep calls and no Step, StepLabel reads "(Step
-    /// 1/5)" followed by the first description.
+    /// 1/4)" followed by the first description.
     /// </summary>
     public class Progress : INotifyPropertyChanged
     {
@@ -53,7 +53,7 @@ namespace T7Jukebox.Util.Models
         {
             get
             {
-                return $"(Step {CurrentStep + 1}/{MaxSteps + 1}) {StepDescriptions[CurrentStep]}";
+                return $"(Step {CurrentStep + 1}/{MaxSteps}) {StepDescriptions[CurrentStep]}";
             }
         }
 
