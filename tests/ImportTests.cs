@@ -22,13 +22,14 @@ namespace T7Jukebox.Tests
         [Fact]
         public void ImportWritesWemAndStubPerEntry()
         {
-            WriteBankFiles("Jungle", "Arena", "Temple");
+            string[] names = { "Jungle", "Arena", "Temple" };
+            WriteBankFiles(names);
             SoundbankImporter.ImportSoundbank(Path.GetFullPath("music.bnk"), "Classic/Set");
 
-            foreach ((string name, int i) in new[] { "Jungle", "Arena", "Temple" }.Select((name, i) => (name, i)))
+            for (int i = 0; i < names.Length; i++)
             {
-                Assert.Equal(BitConverter.GetBytes(Entries[i].ID), File.ReadAllBytes($"BGM/Classic-Set/{name}.wem"));
-                Assert.Equal(Entries[i].Data, File.ReadAllBytes($"BGM/Classic-Set/{name}.stub"));
+                Assert.Equal(BitConverter.GetBytes(Entries[i].ID), File.ReadAllBytes($"BGM/Classic-Set/{names[i]}.wem"));
+                Assert.Equal(Entries[i].Data, File.ReadAllBytes($"BGM/Classic-Set/{names[i]}.stub"));
             }
         }
 
