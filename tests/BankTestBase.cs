@@ -12,7 +12,7 @@ namespace T7Jukebox.Tests
     /// <summary>
     /// Runs each test in a new temporary working directory with a test key in bnk.key, and makes
     /// small banks: BKHD, DIDX, DATA at 16-aligned offsets, then a HIRC with a prefetch sound
-    /// object for the first entry and one other object.
+    /// object for the first entry and one other object, which holds 0x01 before an ID with no entry.
     /// </summary>
     public abstract class BankTestBase : IDisposable
     {
@@ -63,7 +63,7 @@ namespace T7Jukebox.Tests
                 writer.Write(entries[i].Data);
             }
             writer.Write("HIRC"u8);
-            writer.Write(4 + 22 + 14);
+            writer.Write(4 + 22 + 18);
             writer.Write(2);
             writer.Write((byte)2);
             writer.Write(17);
@@ -72,9 +72,12 @@ namespace T7Jukebox.Tests
             writer.Write((byte)1);
             writer.Write(entries[0].ID);
             writer.Write(entries[0].Data.Length);
-            writer.Write((byte)4);
-            writer.Write(9);
-            writer.Write(new byte[9]);
+            writer.Write((byte)3);
+            writer.Write(13);
+            writer.Write(101);
+            writer.Write(0);
+            writer.Write((byte)1);
+            writer.Write(999);
             return stream.ToArray();
         }
 

@@ -19,11 +19,16 @@ namespace T7Jukebox.Tests
                 + "\r\nStreamed Audio\tID\tName\r\n\t301\tStreamed\r\n");
         }
 
-        [Fact]
-        public void ImportWritesWemAndStubPerEntry()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ImportWritesWemAndStubPerEntry(bool lineFeedOnly)
         {
             string[] names = { "Jungle", "Arena", "Temple" };
             WriteBankFiles(names);
+            // A table saved with LF line endings still has its blank line skipped.
+            if (lineFeedOnly)
+                File.WriteAllText("music.txt", File.ReadAllText("music.txt").Replace("\r\n", "\n"));
             SoundbankImporter.ImportSoundbank(Path.GetFullPath("music.bnk"), "Classic/Set");
 
             for (int i = 0; i < names.Length; i++)

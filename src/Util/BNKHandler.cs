@@ -27,7 +27,7 @@ namespace T7Jukebox.Util
         {
             this.FileName = fileName;
 
-            using (FileStream fileStream = File.Open(fileName, FileMode.Open))
+            using (FileStream fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 if (decrypt)
                 {
@@ -115,9 +115,10 @@ namespace T7Jukebox.Util
             long HIRCPointerStart = BNKStream.Position; // Need this pointer so that you can use it again to read HIRC
             BNKStream.Seek(4, SeekOrigin.Current);
 
-            // The HIRC length excludes the 8-byte tag and length header.
+            // The HIRC length excludes the 8-byte tag and length header but counts the 4-byte
+            // object count, which is skipped here and so taken off the counter.
             int HIRCLength = ReadInt(4);
-            int counter = HIRCLength;
+            int counter = HIRCLength - 4;
             BNKStream.Seek(4, SeekOrigin.Current);
             List<int> DiscardThisPlease = new List<int>();
             List<Soundbank> ListOfSoundbanks = new List<Soundbank>();
@@ -136,10 +137,14 @@ namespace T7Jukebox.Util
                 {
                     int itemID = ReadInt(4);
                     Soundbank CurrentBank = Soundbanks.FirstOrDefault(x => x.ID == itemID);
-                    // This is the distance from the HIRC tag to the 4 bytes just after the ID.
-                    // WriteSoundbank writes the new size there.
-                    CurrentBank.HIRCSizePointer = (int)BNKStream.Position - (int)HIRCPointerStart;
-                    ListOfSoundbanks.Add(CurrentBank);
+                    // Other objects can hold 0x01 there too; an ID with no embedded file is passed by.
+                    if (CurrentBank != null)
+                    {
+                        // This is the distance from the HIRC tag to the 4 bytes just after the ID.
+                        // WriteSoundbank writes the new size there.
+                        CurrentBank.HIRCSizePointer = (int)BNKStream.Position - (int)HIRCPointerStart;
+                        ListOfSoundbanks.Add(CurrentBank);
+                    }
                 }
                 // Always resume from just after the length field, so the skip covers the object's
                 // full declared length whatever was read inside.
@@ -262,7 +267,7 @@ namespace T7Jukebox.Util
             // Run u4pak.exe to build pak.
             await Task.Run(() =>
             {
-                Process process = new Process();
+                using Process process = new Process();
                 process.StartInfo = new ProcessStartInfo
                 {
                     WindowStyle = ProcessWindowStyle.Hidden,

@@ -60,7 +60,7 @@ namespace T7Jukebox.Util
             List<BankInfo> Infos = new List<BankInfo>();
             foreach (string tableDump in content.TrimEnd().Split('\n').Skip(1).ToArray())
             {
-                if (tableDump.Equals("\r"))
+                if (tableDump.Trim('\r').Length == 0)
                     continue;
                 if (tableDump.StartsWith("Streamed Audio"))
                     break;
