@@ -85,9 +85,9 @@ namespace T7Jukebox.Util
             BNKStream.Seek(4, SeekOrigin.Current); // Skipping Signature
             // This is the DIDX length in bytes, with 12 bytes per entry (ID, offset, size). A
             // length of 36 means three entries.
-            int SoundbankCount = ReadInt(4);
-            int SSoundbankCount = SoundbankCount / 12;
-            for (int i = 0; i < SSoundbankCount; i++)
+            int DIDXLength = ReadInt(4);
+            int SoundbankCount = DIDXLength / 12;
+            for (int i = 0; i < SoundbankCount; i++)
             {
                 Soundbank S = new Soundbank();
                 S.ID = ReadInt(4);
@@ -95,7 +95,7 @@ namespace T7Jukebox.Util
                 // Table offsets count from the start of the DATA payload. The 24 covers the three
                 // 8-byte headers of BKHD, DIDX and DATA. With a BKHD length of 28 and a 36-byte
                 // table, offset 0 becomes absolute offset 88.
-                S.Offset = S.RelativeOffset + BKHDLength + SoundbankCount + 24;
+                S.Offset = S.RelativeOffset + BKHDLength + DIDXLength + 24;
                 S.Size = ReadInt(4);
                 Soundbanks.Add(S);
             }
@@ -351,13 +351,13 @@ namespace T7Jukebox.Util
 
                 // Same split as on load: the multiple-of-16 prefix is encrypted and the remainder
                 // is appended raw.
-                byte[] Expand = BNK.ToArray();
-                int BNKpadding = (Expand.Length % 16);
-                int BNKLength = Expand.Length - BNKpadding;
+                byte[] BNKBytes = BNK.ToArray();
+                int BNKpadding = (BNKBytes.Length % 16);
+                int BNKLength = BNKBytes.Length - BNKpadding;
                 byte[] BNKpaddingbytes = new byte[BNKpadding];
                 byte[] BNKlengthbytes = new byte[BNKLength];
-                Array.Copy(Expand, BNKlengthbytes, BNKLength);
-                Array.Copy(Expand, BNKLength, BNKpaddingbytes, 0, BNKpadding);
+                Array.Copy(BNKBytes, BNKlengthbytes, BNKLength);
+                Array.Copy(BNKBytes, BNKLength, BNKpaddingbytes, 0, BNKpadding);
                 byte[] encryptedSoundbankBytes = BNKCrypto.EncryptSoundbank(BNKlengthbytes);
                 byte[] encryptedSoundbankBytesWithPadding = new byte[encryptedSoundbankBytes.Length + BNKpadding];
                 encryptedSoundbankBytes.CopyTo(encryptedSoundbankBytesWithPadding, 0);
