@@ -312,9 +312,9 @@ namespace T7Jukebox.Util
                 int baseOffset = 0;
                 foreach (Soundbank S in soundbanks)
                 {
-                    long padding = baseOffset % 16;
+                    int padding = baseOffset % 16;
 
-                    int DIDXpadding = padding == 0 ? 0 : 16 - (int)padding;
+                    int DIDXpadding = padding == 0 ? 0 : 16 - padding;
                     totalPadding += DIDXpadding;
                     baseOffset += DIDXpadding;
                     BNK.Write(BitConverter.GetBytes(S.ID), 0, 4);

@@ -21,7 +21,6 @@ namespace T7Jukebox.Util
             List<BankInfo> wwiseBankTable = GetWwiseBankTable(txtPath);
             foreach (Soundbank Bank in bnkHandler.Soundbanks)
             {
-                string path = Path.GetDirectoryName(FilePath);
                 byte[] streamBytes = bnkHandler.ReadData(Bank.Offset, Bank.Size);
                 byte[] fileBytes = File.ReadAllBytes(Path.GetDirectoryName(FilePath) + Path.DirectorySeparatorChar + Bank.ID + ".wem");
                 BankInfo bI = wwiseBankTable.FirstOrDefault(S => S.ID == Bank.ID);
